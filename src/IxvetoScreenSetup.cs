@@ -16,7 +16,7 @@ using Microsoft.Win32;
 // PowerShell.
 static class IxvetoScreenSetup
 {
-    const string Base = "https://screen-installer.example";
+    static readonly string Base = Environment.GetEnvironmentVariable("IXVETO_SETUP_BASE") ?? "https://screen-installer.example"; // the variable names another site
 
     // Public key for checking installer signatures (the .sig next to each .ps1).
     const string PublicKeyXml =
