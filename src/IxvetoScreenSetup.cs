@@ -121,8 +121,7 @@ static class IxvetoScreenSetup
         try
         {
             Directory.CreateDirectory(stage);
-            byte[] self = File.ReadAllBytes(Application.ExecutablePath);
-            File.WriteAllBytes(program, self);
+            File.WriteAllBytes(program, File.ReadAllBytes(Application.ExecutablePath));
         }
         catch (Exception) { program = Application.ExecutablePath; }
 
